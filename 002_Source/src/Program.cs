@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+
+internal partial class Program
+{
+static void CollectTaskFolder(object folder, List<Dictionary<string, object>> tasks)
+{
+    try
+    {
+        foreach (var task in ((dynamic)folder).GetTasks(1))
+        {
+            if (!TaskLooksPersistent(task))
+            {
+                continue;
+            }
+            string path = Convert.ToString(task.Path) ?? "";
+            string name = Convert.ToString(task.Name) ?? path.Trim('\\');
+            int state = ComInt(() => task.State);
+            string status = TaskStateName(state);
+            string command = TaskActionCommand(task);
+            tasks.Add(new Dictionary<string, object> {
+                ["name"] = path,
+                ["display_name"] = name,
+                ["task_name"] = name,
+                ["task_path"] = Basename(path),
+                ["task_uri"] = path,
+                ["command"] = ScalarText(command, 200),
+                ["source"] = "scheduled_task",
+                ["enabled"] = TaskStateEnabled(status),
+                ["status"] = status,
+                ["status_source"] = "scheduled_task_state",
+                ["state_known"] = status != "unknown",
+                ["state"] = state,
+                ["trigger_types"] = "boot/logon",
+                ["impact"] = TaskImpactHint(name, command),
+            });
+        }
+        foreach (var subfolder in ((dynamic)folder).GetFolders(0))
+        {
+            CollectTaskFolder(subfolder, tasks);
+            ReleaseComObject(subfolder);
+        }
+    }
+    finally
+    {
+        ReleaseComObject(folder);
+    }
+}
+
+static bool TaskLooksPersistent(object task)
+{
+    try
+    {
+        foreach (var trigger in ((dynamic)task).Definition.Triggers)
+        {
+            int triggerType = ComInt(() => trigger.Type);
+            ReleaseComObject(trigger);
+            if (triggerType == 8 || triggerType == 9)
+            {
+                return true;
+            }
+        }
+    }
+    catch
+    {
+        return false;
+    }
+    return false;
+}
+}
