@@ -446,21 +446,22 @@ internal partial class Program
 
     internal static IEnumerable<RunLocation> RunLocations()
     {
-        yield return new RunLocation("HK", "CU", "HKCU_Run", RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Run");
-        yield return new RunLocation("HK", "LM", "HKLM_Run", RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Run");
-        yield return new RunLocation("HK", "LM", "HKLM_Run32", RegistryView.Registry32, @"Software\Microsoft\Windows\CurrentVersion\Run");
-        yield return new RunLocation("HK", "CU", "HKCU_Run32", RegistryView.Registry32, @"Software\Microsoft\Windows\CurrentVersion\Run");
-        yield return new RunLocation("HK", "CU", "HKCU_RunOnce", RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\RunOnce");
-        yield return new RunLocation("HK", "LM", "HKLM_RunOnce", RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\RunOnce");
-        yield return new RunLocation("HK", "CU", "HKCU_RunOnce32", RegistryView.Registry32, @"Software\Microsoft\Windows\CurrentVersion\RunOnce");
-        yield return new RunLocation("HK", "LM", "HKLM_RunOnce32", RegistryView.Registry32, @"Software\Microsoft\Windows\CurrentVersion\RunOnce");
+        yield return new RunLocation(RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "HKCU_Run", @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run");
+        yield return new RunLocation(RegistryHive.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "HKLM_Run", @"HKLM\Software\Microsoft\Windows\CurrentVersion\Run");
+        yield return new RunLocation(RegistryHive.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32", "HKLM_Run32", @"HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run");
+        yield return new RunLocation(RegistryHive.CurrentUser, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32", "HKCU_Run32", @"HKCU\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Run");
+        yield return new RunLocation(RegistryHive.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\RunOnce", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "HKCU_RunOnce", @"HKCU\Software\Microsoft\Windows\CurrentVersion\RunOnce");
+        yield return new RunLocation(RegistryHive.LocalMachine, @"Software\Microsoft\Windows\CurrentVersion\RunOnce", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run", "HKLM_RunOnce", @"HKLM\Software\Microsoft\Windows\CurrentVersion\RunOnce");
+        yield return new RunLocation(RegistryHive.CurrentUser, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\RunOnce", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32", "HKCU_RunOnce32", @"HKCU\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\RunOnce");
+        yield return new RunLocation(RegistryHive.LocalMachine, @"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\RunOnce", @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32", "HKLM_RunOnce32", @"HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\RunOnce");
     }
 
-    internal static IEnumerable<UninstallLocation> UninstallLocations()
+    internal static IEnumerable<UninstallLocation> GetAdditionalUninstallLocations()
     {
         var userSids = new List<Dictionary<string, object?>>();
         try
         {
+            var currentUserSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "";
             using var profileRoot = OpenOmniReg(
                 RegistryHive.LocalMachine,
                 RegistryView.Registry64,
@@ -470,7 +471,7 @@ internal partial class Program
             foreach (var subKeyName in profileRoot?.GetSubKeyNames() ?? Array.Empty<string>())
             {
                 var sid = subKeyName.Trim();
-                if (!sid.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase))
+                if (!sid.StartsWith("S-1-5-21-", StringComparison.OrdinalIgnoreCase) || string.Equals(sid, currentUserSid, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -494,51 +495,31 @@ internal partial class Program
         {
         }
 
-        yield return new UninstallLocation(
-            "HKLM",
-            "HKLM_64",
-            RegistryView.Registry64,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"
-        );
-        yield return new UninstallLocation(
-            "HKLM",
-            "HKLM_32",
-            RegistryView.Registry32,
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"
-        );
-        yield return new UninstallLocation(
-            "HKCU",
-            "HKCU_64",
-            RegistryView.Registry64,
-            @"Software\Microsoft\Windows\CurrentVersion\Uninstall"
-        );
-        yield return new UninstallLocation(
-            "HKCU",
-            "HKCU_32",
-            RegistryView.Registry32,
-            @"Software\Microsoft\Windows\CurrentVersion\Uninstall"
-        );
         foreach (var userSid in userSids)
         {
             var sid = Convert.ToString(userSid["sid"]) ?? "";
             var profileRoot = Convert.ToString(userSid["root"]) ?? "";
             yield return new UninstallLocation(
-                "HKU_" + sid,
-                "HKU64",
+                RegistryHive.Users,
                 RegistryView.Registry64,
+                "HKU_" + sid,
                 sid + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall",
-                hive: RegistryHive.Users,
-                subKeyPrefix: sid,
-                profileRoot: profileRoot
+                @"Software\Microsoft\Windows\CurrentVersion\Uninstall",
+                "HKU64",
+                sid,
+                profileRoot,
+                CurrentUserContext: false
             );
             yield return new UninstallLocation(
-                "HKU_" + sid,
-                "HKU32",
+                RegistryHive.Users,
                 RegistryView.Registry32,
+                "HKU_" + sid,
                 sid + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall",
-                hive: RegistryHive.Users,
-                subKeyPrefix: sid,
-                profileRoot: profileRoot
+                @"Software\Microsoft\Windows\CurrentVersion\Uninstall",
+                "HKU32",
+                sid,
+                profileRoot,
+                CurrentUserContext: false
             );
         }
     }
@@ -619,6 +600,20 @@ internal partial class Program
         catch
         {
             return false;
+        }
+    }
+
+    internal static void ReleaseComObject(object? comObject)
+    {
+        try
+        {
+            if (comObject != null && Marshal.IsComObject(comObject))
+            {
+                Marshal.ReleaseComObject(comObject);
+            }
+        }
+        catch
+        {
         }
     }
 
@@ -715,7 +710,7 @@ internal partial class Program
             return [];
         }
 
-        var argv = fi(commandLine, out var argc);
+        var argv = CommandLineToArgvW(commandLine, out var argc);
         if (argv == IntPtr.Zero)
         {
             throw new InvalidOperationException("Could not parse uninstall command line.");
@@ -733,7 +728,7 @@ internal partial class Program
         }
         finally
         {
-            _ = fj(argv);
+            _ = LocalFree(argv);
         }
     }
 

@@ -15,24 +15,24 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
             }
             string path = Convert.ToString(task.Path) ?? "";
             string name = Convert.ToString(task.Name) ?? path.Trim('\\');
-            int state = ComInt(() => task.State);
-            string status = TaskStateName(state);
-            string command = TaskActionCommand(task);
+            int state = SafeComInt(() => task.State);
+            string status = StartupSchedulerStateWord(state);
+            string command = TaskActions(task);
             tasks.Add(new Dictionary<string, object> {
                 ["name"] = path,
                 ["display_name"] = name,
                 ["task_name"] = name,
-                ["task_path"] = Basename(path),
+                ["task_path"] = TaskFolderPath(path),
                 ["task_uri"] = path,
-                ["command"] = ScalarText(command, 200),
+                ["command"] = Truncate(command, 200),
                 ["source"] = "scheduled_task",
-                ["enabled"] = TaskStateEnabled(status),
+                ["enabled"] = StartupBoolFromStatus(status),
                 ["status"] = status,
                 ["status_source"] = "scheduled_task_state",
                 ["state_known"] = status != "unknown",
                 ["state"] = state,
                 ["trigger_types"] = "boot/logon",
-                ["impact"] = TaskImpactHint(name, command),
+                ["impact"] = InferMechanismImpact(name, command),
             });
         }
         foreach (var subfolder in ((dynamic)folder).GetFolders(0))
@@ -53,7 +53,7 @@ static bool TaskLooksPersistent(object task)
     {
         foreach (var trigger in ((dynamic)task).Definition.Triggers)
         {
-            int triggerType = ComInt(() => trigger.Type);
+            int triggerType = SafeComInt(() => trigger.Type);
             ReleaseComObject(trigger);
             if (triggerType == 8 || triggerType == 9)
             {

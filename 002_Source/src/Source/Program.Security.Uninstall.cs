@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using System.Text.Json;
 
-namespace SylaNorToolkit.WindowsOps;
-
 internal partial class Program
 {
     private static IEnumerable<UninstallLocation> GetUninstallLocations()

@@ -1,7 +1,5 @@
 using Microsoft.Win32;
 
-namespace SylaNorToolkit.WindowsOps;
-
 internal readonly record struct RunLocation(RegistryHive Hive, string RunSubKey, string ApprovedSubKey, string Source, string Location);
 
 internal readonly record struct StartupFolderLocation(string Path, RegistryHive Hive);

@@ -71,7 +71,7 @@ internal partial class Program
             ["enabled"] = null
         };
 
-        using RegistryKey? key = OpenRegistryKeyForAccess(
+        using RegistryKey? key = OpenOmniReg(
             RegistryHive.CurrentUser,
             RegistryView.Registry64,
             BuildAppModelStartupTaskPath(packageFamily, taskId),
@@ -82,22 +82,22 @@ internal partial class Program
             return snapshot;
         }
 
-        int? state = GetIntRegistryValue(key, "State");
-        int? userEnabledStartupOnce = GetIntRegistryValue(key, "UserEnabledStartupOnce");
-        string status = BuildAppModelTaskStatus(state, userEnabledStartupOnce);
+        int? state = RegistryDwordNullable(key, "State");
+        int? userEnabledStartupOnce = RegistryDwordNullable(key, "UserEnabledStartupOnce");
+        string status = StartupAppModelStateWord(state, userEnabledStartupOnce);
         snapshot["exists"] = true;
         snapshot["state"] = state;
         snapshot["user_enabled_startup_once"] = userEnabledStartupOnce;
-        snapshot["last_disabled_time"] = GetIntRegistryValue(key, "LastDisabledTime");
-        snapshot["show_notification"] = GetIntRegistryValue(key, "ShowNotification");
+        snapshot["last_disabled_time"] = RegistryDwordNullable(key, "LastDisabledTime");
+        snapshot["show_notification"] = RegistryDwordNullable(key, "ShowNotification");
         snapshot["status"] = status;
-        snapshot["enabled"] = IsStartupTaskEnabled(status);
+        snapshot["enabled"] = StartupBoolFromStatus(status);
         return snapshot;
     }
 
     internal static void ApplyAppModelStartupTaskState(string packageFamily, string taskId, bool enable)
     {
-        using RegistryKey key = OpenRegistryKeyForAccess(
+        using RegistryKey key = OpenOmniReg(
                 RegistryHive.CurrentUser,
                 RegistryView.Registry64,
                 BuildAppModelStartupTaskPath(packageFamily, taskId),
@@ -120,12 +120,12 @@ internal partial class Program
     internal static Dictionary<string, object?> VerifyAppModelStartupTaskState(RegistryKey approved, string valueName, bool enable)
     {
         byte[]? postBytes = approved.GetValue(valueName) as byte[];
-        StartupStatePayload post = ParseStartupStatePayload(postBytes);
+        StartupStatePayload post = DecodeStartupApprovedState(postBytes);
         string expected = enable ? "enabled" : "disabled";
         return new Dictionary<string, object?>
         {
             ["post_state"] = post.Status,
-            ["post_state_raw"] = BuildBinaryPayloadPreview(postBytes),
+            ["post_state_raw"] = RawHex(postBytes),
             ["post_state_verified"] = string.Equals(post.Status, expected, StringComparison.OrdinalIgnoreCase),
             ["expected_status"] = expected
         };
@@ -133,17 +133,17 @@ internal partial class Program
 
     internal static Dictionary<string, object?> GetUninstallInventory(JsonElement payload)
     {
-        string search = GetStringArg(payload, "search").ToLowerInvariant();
-        bool includeHighRisk = GetBoolArg(payload, "include_high_risk");
-        bool includeBlocked = GetBoolArg(payload, "include_blocked");
-        int maxResults = Math.Clamp(GetIntArg(payload, "max_results", 100), 1, 300);
-        Dictionary<string, Dictionary<string, object?>> entries = ReadUninstallEntries();
+        string search = GetString(payload, "search").ToLowerInvariant();
+        bool includeHighRisk = GetBool(payload, "include_high_risk");
+        bool includeBlocked = GetBool(payload, "include_blocked");
+        int maxResults = Math.Clamp(GetInt(payload, "max_results", 100), 1, 300);
+        Dictionary<string, Dictionary<string, object?>> entries = BuildAppsById();
         List<Dictionary<string, object?>> results = [];
         int blocked = 0;
         int hidden = 0;
         foreach (Dictionary<string, object?> entry in entries.Values)
         {
-            Dictionary<string, object?> app = ClonePublicApp(entry);
+            Dictionary<string, object?> app = SerializeForList(entry);
             string searchable = $"{app["name"]} {app["publisher"]} {app["install_location"]}".ToLowerInvariant();
             if (!string.IsNullOrWhiteSpace(search) && !searchable.Contains(search))
             {
@@ -170,7 +170,7 @@ internal partial class Program
             : results.Count;
         int totalMatchingIncludingBlocked = results.Count;
         results = results.OrderBy(a => Convert.ToString(a["name"]) ?? "").Take(maxResults).ToList();
-        return SuccessResult(new Dictionary<string, object?>
+        return Succeed(new Dictionary<string, object?>
         {
             ["apps"] = results,
             ["returned_count"] = results.Count,
@@ -184,24 +184,24 @@ internal partial class Program
 
     internal static Dictionary<string, object?> LaunchUninstall(JsonElement payload)
     {
-        string appId = GetStringArg(payload, "app_id");
-        bool preferSilent = GetBoolArg(payload, "prefer_silent");
+        string appId = GetString(payload, "app_id");
+        bool preferSilent = GetBool(payload, "prefer_silent");
         if (string.IsNullOrWhiteSpace(appId))
         {
-            return ErrorResult("app_id is required.");
+            return Fail("app_id is required.");
         }
-        if (!ReadUninstallEntries().TryGetValue(appId, out Dictionary<string, object?>? entry))
+        if (!BuildAppsById().TryGetValue(appId, out Dictionary<string, object?>? entry))
         {
-            return ErrorResult("App ID was not found. Refresh the uninstall inventory.");
+            return Fail("App ID was not found. Refresh the uninstall inventory.");
         }
         if (Equals(entry["blocked"], true))
         {
-            return ErrorResult($"Uninstall is blocked for this app: {entry["blocked_reason"]}");
+            return Fail($"Uninstall is blocked for this app: {entry["blocked_reason"]}");
         }
-        var (sourceReady, sourceReason) = VerifyAppSourceHealth(entry, preferSilent);
+        var (sourceReady, sourceReason) = ValidateSilentRequest(entry, preferSilent);
         if (!sourceReady)
         {
-            return ErrorResult(sourceReason);
+            return Fail(sourceReason);
         }
 
         if (Equals(entry.GetValueOrDefault("uninstaller_kind"), "appx"))
@@ -209,12 +209,12 @@ internal partial class Program
             string packageFullName = Convert.ToString(entry.GetValueOrDefault("package_full_name"))?.Trim() ?? "";
             if (string.IsNullOrWhiteSpace(packageFullName))
             {
-                return ErrorResult("Windows packaged app identity is missing.");
+                return Fail("Windows packaged app identity is missing.");
             }
 
-            string powerShellLaunch = ResolvePowerShellExecutable();
+            string powerShellLaunch = ResolvePowerShellExe();
             string removeCommand =
-                "Remove-AppxPackage -Package " + QuotePowerShellSingle(packageFullName) + " -ErrorAction Stop";
+                "Remove-AppxPackage -Package " + QuotePowerShellLiteral(packageFullName) + " -ErrorAction Stop";
             List<string> powerShellCommand =
             [
                 powerShellLaunch,
@@ -229,7 +229,7 @@ internal partial class Program
                 using Process? process = Process.Start(new ProcessStartInfo
                 {
                     FileName = powerShellLaunch,
-                    Arguments = JoinArguments(powerShellCommand.Skip(1)),
+                    Arguments = PowerShellProcessArgumentString(powerShellCommand.Skip(1)),
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = false,
@@ -237,15 +237,15 @@ internal partial class Program
                 });
                 if (process is null)
                 {
-                    return ErrorResult("Windows did not return a package removal process.");
+                    return Fail("Windows did not return a package removal process.");
                 }
                 Thread.Sleep(750);
                 if (process.HasExited && process.ExitCode != 0)
                 {
-                    return ErrorResult($"Windows packaged app removal exited immediately with code {process.ExitCode}.");
+                    return Fail($"Windows packaged app removal exited immediately with code {process.ExitCode}.");
                 }
 
-                Dictionary<string, object?> publicApp = ClonePublicApp(entry);
+                Dictionary<string, object?> publicApp = SerializeForList(entry);
                 Dictionary<string, object?> packageLaunchDetails = new()
                 {
                     ["args"] = powerShellCommand,
@@ -264,7 +264,7 @@ internal partial class Program
                         packageLaunchDetails);
                 }
 
-                return SuccessResult(new Dictionary<string, object?>
+                return Succeed(new Dictionary<string, object?>
                 {
                     ["status"] = "launched_waiting_for_user",
                     ["operation_status"] = "handoff_started",
@@ -278,17 +278,17 @@ internal partial class Program
                     ["launch_mode"] = "native_appx_remove_package",
                     ["launch_details"] = packageLaunchDetails,
                     ["app"] = publicApp,
-                    ["verification"] = BuildLaunchVerification(appId, publicApp),
+                    ["verification"] = NotVerifiedResult(appId, publicApp),
                     ["message"] = $"Windows accepted the request to remove packaged app {entry["name"]}. SylaNor has not verified removal yet."
                 });
             }
             catch (Win32Exception exception)
             {
-                return ErrorResult("Windows refused to open packaged app removal: " + exception.Message);
+                return Fail("Windows refused to open packaged app removal: " + exception.Message);
             }
         }
 
-        string silentUninstallString = GetSilentUninstallString(entry);
+        string silentUninstallString = RegistryUninstallGuid(entry);
         bool silent = false;
         List<string> parts;
         if (!string.IsNullOrWhiteSpace(silentUninstallString)
@@ -313,12 +313,12 @@ internal partial class Program
             string command = silent
                 ? rawCommand
                 : Convert.ToString(entry["uninstall_string"]) ?? "";
-            parts = ParseCommandLine(command);
+            parts = ParseWindowsCommandLine(command);
         }
 
         if (parts.Count == 0)
         {
-            return ErrorResult("No official uninstaller command is available.");
+            return Fail("No official uninstaller command is available.");
         }
 
         string executable = parts[0];
@@ -340,7 +340,7 @@ internal partial class Program
             ProcessStartInfo startInfo = new()
             {
                 FileName = executable,
-                Arguments = JoinArguments(parts.Skip(1))
+                Arguments = PowerShellProcessArgumentString(parts.Skip(1))
             };
             startInfo.WorkingDirectory = Directory.Exists(workingDirectory)
                 ? workingDirectory
@@ -350,15 +350,15 @@ internal partial class Program
             using Process? process = Process.Start(startInfo);
             if (process is null)
             {
-                return ErrorResult("Windows did not return an uninstaller process.");
+                return Fail("Windows did not return an uninstaller process.");
             }
             Thread.Sleep(750);
             if (process.HasExited && process.ExitCode != 0)
             {
-                return ErrorResult($"Official uninstaller exited immediately with code {process.ExitCode}.");
+                return Fail($"Official uninstaller exited immediately with code {process.ExitCode}.");
             }
 
-            Dictionary<string, object?> processPublicApp = ClonePublicApp(entry);
+            Dictionary<string, object?> processPublicApp = SerializeForList(entry);
             bool processTracked = !uacRequired;
             Dictionary<string, object?> processLaunchDetails = new()
             {
@@ -379,7 +379,7 @@ internal partial class Program
                     processLaunchDetails);
             }
 
-            return SuccessResult(new Dictionary<string, object?>
+            return Succeed(new Dictionary<string, object?>
             {
                 ["status"] = "launched_waiting_for_user",
                 ["operation_status"] = "handoff_started",
@@ -394,7 +394,7 @@ internal partial class Program
                 ["launch_details"] = processLaunchDetails,
                 ["silent_uninstall"] = silent,
                 ["app"] = processPublicApp,
-                ["verification"] = BuildLaunchVerification(appId, processPublicApp),
+                ["verification"] = NotVerifiedResult(appId, processPublicApp),
                 ["message"] = silent
                     ? $"SylaNor started the app's official silent uninstaller for {entry["name"]}. SylaNor has not verified removal yet."
                     : $"Windows accepted the request to open the official uninstaller for {entry["name"]}. SylaNor has not verified removal yet."
@@ -402,26 +402,26 @@ internal partial class Program
         }
         catch (Win32Exception exception)
         {
-            return ErrorResult("Windows refused to open the official uninstaller: " + exception.Message);
+            return Fail("Windows refused to open the official uninstaller: " + exception.Message);
         }
     }
 
     internal static Dictionary<string, object?> VerifyUninstallCompletion(JsonElement payload)
     {
-        string appId = GetStringArg(payload, "app_id");
+        string appId = GetString(payload, "app_id");
         if (string.IsNullOrWhiteSpace(appId))
         {
-            return ErrorResult("app_id is required.");
+            return Fail("app_id is required.");
         }
 
         Dictionary<string, object?> snapshot = BuildStartupTaskSnapshotForVerification(payload, appId);
-        Dictionary<string, Dictionary<string, object?>> entries = ReadUninstallEntries();
-        Dictionary<string, object?>? entry = FindUninstallEntryById(entries, appId, payload);
+        Dictionary<string, Dictionary<string, object?>> entries = BuildAppsById();
+        Dictionary<string, object?>? entry = FindCurrentAppByIdentity(entries, appId, payload);
         if (entry is not null)
         {
-            return SuccessResult(BuildAppStillPresentCompletionCandidate(appId, entry));
+            return Succeed(BuildAppStillPresentCompletionCandidate(appId, entry));
         }
-        return SuccessResult(BuildRemovedCompletionCandidate(appId, snapshot));
+        return Succeed(BuildRemovedCompletionCandidate(appId, snapshot));
     }
 
     internal static Dictionary<string, object?> BuildRemovedCompletionCandidate(
@@ -444,7 +444,7 @@ internal partial class Program
         string appId,
         Dictionary<string, object?> entry)
     {
-        Dictionary<string, object?> snapshot = ClonePublicApp(entry);
+        Dictionary<string, object?> snapshot = SerializeForList(entry);
         string currentAppId = Convert.ToString(entry.GetValueOrDefault("app_id")) ?? appId;
         return new Dictionary<string, object?>
         {
@@ -467,13 +467,13 @@ internal partial class Program
         string launchMode,
         Dictionary<string, object?> launchDetails)
     {
-        List<Dictionary<string, object?>> childProcesses = FindChildProcesses(pid);
+        List<Dictionary<string, object?>> childProcesses = GetChildProcesses(pid);
         if (childProcesses.Count > 0)
         {
             launchDetails["child_processes"] = childProcesses;
             launchDetails["child_process_count"] = childProcesses.Count;
             launchDetails["handoff_to_child_process"] = true;
-            return SuccessResult(new Dictionary<string, object?>
+            return Succeed(new Dictionary<string, object?>
             {
                 ["status"] = "launched_waiting_for_user",
                 ["operation_status"] = "handoff_started",
@@ -488,16 +488,16 @@ internal partial class Program
                 ["launch_details"] = launchDetails,
                 ["silent_uninstall"] = Equals(launchDetails.GetValueOrDefault("silent_uninstall"), true),
                 ["app"] = publicApp,
-                ["verification"] = BuildLaunchVerification(appId, publicApp),
+                ["verification"] = NotVerifiedResult(appId, publicApp),
                 ["message"] = $"The official uninstaller process for {publicApp["name"]} started a child process. Follow any uninstaller window it shows. SylaNor has not verified removal yet."
             });
         }
 
-        Dictionary<string, object?>? candidate = FindUninstallEntryById(ReadUninstallEntries(), appId, publicApp);
+        Dictionary<string, object?>? candidate = FindCurrentAppByIdentity(BuildAppsById(), appId, publicApp);
         if (candidate is null)
         {
             Dictionary<string, object?> removed = BuildRemovedCompletionCandidate(appId, publicApp);
-            return SuccessResult(new Dictionary<string, object?>
+            return Succeed(new Dictionary<string, object?>
             {
                 ["status"] = "removed",
                 ["operation_status"] = "completed_immediate_verified",

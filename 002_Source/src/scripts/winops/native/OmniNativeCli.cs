@@ -25,7 +25,7 @@ internal static object TaskFolderItemName(dynamic folder, string itemName) {
     return null;
 }
 
-internal static Dictionary<string, object> StartupApprovedToggle(string itemName, bool enable, string source) { var locations = RunLocations().Where(loc => string.IsNullOrWhiteSpace(source) || source == "registry" || string.Equals(loc.Source, source, StringComparison.OrdinalIgnoreCase)).ToList(); if (locations.Count == 0) { locations = RunLocations().ToList(); } foreach (var loc in locations) { using (var runKey = OpenRegistryKey(loc.Hive, RegistryView.Registry64, loc.RunSubKey, false, false)) { if (runKey?.GetValue(itemName) == null) { continue; } using (var approved = OpenRegistryKey(loc.Hive, RegistryView.Registry64, loc.ApprovedSubKey, true, true)) { if (approved == null) { return OperationResult($"Could not open StartupApproved key for {itemName}."); } var oldValue = approved.GetValue(itemName) as byte[]; var oldState = ParseStartupState(oldValue).Status; var bytes = oldValue != null && oldValue.Length >= 12 ? oldValue.ToArray() : new byte[12]; bytes[0] = enable ? (byte)2 : (byte)3; approved.SetValue(itemName, bytes, RegistryValueKind.Binary); var postState = StartupApprovedPostState(approved, itemName, enable); if (!Equals(postState["post_state_verified"], true)) { return new Dictionary<string, object> { ["success"] = false, ["native_helper"] = true, ["item"] = itemName, ["source"] = "StartupApproved\\Run (" + loc.Source + ")", ["old_state"] = oldState, ["new_state"] = postState["post_state"], ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true, ["error"] = $"Startup item enable/disable request ran, but {itemName} did not verify as {postState["expected_status"]}; current state is {postState["post_state"]}." }; } return RequestResult(new Dictionary<string, object> { ["item"] = itemName, ["source"] = "StartupApproved\\Run (" + loc.Source + ")", ["old_state"] = oldState, ["new_state"] = enable ? "enabled" : "disabled", ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true }); } } } return OperationResult($"Startup item '{itemName}' not found in Run startup registry locations ({string.Join(", ", locations.Select(l => l.Source))}).");
+internal static Dictionary<string, object> StartupApprovedToggle(string itemName, bool enable, string source) { var locations = RunLocations().Where(loc => string.IsNullOrWhiteSpace(source) || source == "registry" || string.Equals(loc.Source, source, StringComparison.OrdinalIgnoreCase)).ToList(); if (locations.Count == 0) { locations = RunLocations().ToList(); } foreach (var loc in locations) { using (var runKey = OpenOmniReg(loc.Hive, RegistryView.Registry64, loc.RunSubKey, false, false)) { if (runKey?.GetValue(itemName) == null) { continue; } using (var approved = OpenOmniReg(loc.Hive, RegistryView.Registry64, loc.ApprovedSubKey, true, true)) { if (approved == null) { return Fail($"Could not open StartupApproved key for {itemName}."); } var oldValue = approved.GetValue(itemName) as byte[]; var oldState = DecodeStartupApprovedState(oldValue).Status; var bytes = oldValue != null && oldValue.Length >= 12 ? oldValue.ToArray() : new byte[12]; bytes[0] = enable ? (byte)2 : (byte)3; approved.SetValue(itemName, bytes, RegistryValueKind.Binary); var postState = VerifyAppModelStartupTaskState(approved, itemName, enable); if (!Equals(postState["post_state_verified"], true)) { return new Dictionary<string, object> { ["success"] = false, ["native_helper"] = true, ["item"] = itemName, ["source"] = "StartupApproved\\Run (" + loc.Source + ")", ["old_state"] = oldState, ["new_state"] = postState["post_state"], ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true, ["error"] = $"Startup item enable/disable request ran, but {itemName} did not verify as {postState["expected_status"]}; current state is {postState["post_state"]}." }; } return Succeed(new Dictionary<string, object> { ["item"] = itemName, ["source"] = "StartupApproved\\Run (" + loc.Source + ")", ["old_state"] = oldState, ["new_state"] = enable ? "enabled" : "disabled", ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true }); } } } return Fail($"Startup item '{itemName}' not found in Run startup registry locations ({string.Join(", ", locations.Select(l => l.Source))}).");
 }
 
 internal static Dictionary<string, object> StartupFolderToggle(string itemName, bool enable) {
@@ -34,30 +34,30 @@ internal static Dictionary<string, object> StartupFolderToggle(string itemName, 
         var file = Directory.EnumerateFiles(location.Path).FirstOrDefault(path => string.Equals(Path.GetFileName(path), itemName, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(path), itemName, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(path).Contains(itemName, StringComparison.OrdinalIgnoreCase));
         if (file == null) { continue; }
         var valueName = Path.GetFileName(file);
-        using (var approved = OpenRegistryKey(location.Hive, RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder", true, true)) {
-            if (approved == null) { return OperationResult($"Could not open StartupApproved\\StartupFolder for {itemName}."); }
+        using (var approved = OpenOmniReg(location.Hive, RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder", true, true)) {
+            if (approved == null) { return Fail($"Could not open StartupApproved\\StartupFolder for {itemName}."); }
             var oldValue = approved.GetValue(valueName) as byte[];
-            var oldState = ParseStartupState(oldValue).Status;
+            var oldState = DecodeStartupApprovedState(oldValue).Status;
             var bytes = oldValue != null && oldValue.Length >= 12 ? oldValue.ToArray() : new byte[12];
             bytes[0] = enable ? (byte)2 : (byte)3;
             approved.SetValue(valueName, bytes, RegistryValueKind.Binary);
-            var postState = StartupApprovedPostState(approved, valueName, enable);
+            var postState = VerifyAppModelStartupTaskState(approved, valueName, enable);
             if (!Equals(postState["post_state_verified"], true)) {
                 return new Dictionary<string, object> { ["success"] = false, ["native_helper"] = true, ["item"] = valueName, ["source"] = "startup_folder", ["old_state"] = oldState, ["new_state"] = postState["post_state"], ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true, ["error"] = $"Startup item enable/disable request ran, but {valueName} did not verify as {postState["expected_status"]}; current state is {postState["post_state"]}." };
             }
-            return RequestResult(new Dictionary<string, object> { ["item"] = valueName, ["source"] = "startup_folder", ["old_state"] = oldState, ["new_state"] = enable ? "enabled" : "disabled", ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true });
+            return Succeed(new Dictionary<string, object> { ["item"] = valueName, ["source"] = "startup_folder", ["old_state"] = oldState, ["new_state"] = enable ? "enabled" : "disabled", ["post_state"] = postState["post_state"], ["post_state_raw"] = postState["post_state_raw"], ["post_state_verified"] = postState["post_state_verified"], ["expected_status"] = postState["expected_status"], ["request_accepted"] = true });
         }
     }
-    return OperationResult($"Startup folder item '{itemName}' was not found.");
+    return Fail($"Startup folder item '{itemName}' was not found.");
 }
 
 internal static Dictionary<string, object> ModernStartupTaskToggle(string itemName, bool enable) {
-    var identity = ParseModernStartupTaskIdentity(itemName);
+    var identity = ResolveStartupTaskIdentity(itemName);
     if (!string.IsNullOrWhiteSpace(identity.Item3)) {
-        return OperationResult(identity.Item3);
+        return Fail(identity.Item3);
     }
 
-    var before = ReadModernStartupTaskState(identity.Item1, identity.Item2);
+    var before = ReadAppModelStartupTaskSnapshot(identity.Item1, identity.Item2);
     if (!Equals(before.GetValueOrDefault("exists"), true)) {
         return new Dictionary<string, object> {
             ["success"] = false,
@@ -97,7 +97,7 @@ internal static Dictionary<string, object> ModernStartupTaskToggle(string itemNa
 
     var expected = enable ? "enabled" : "disabled";
     try {
-        SetModernStartupTaskState(identity.Item1, identity.Item2, enable);
+        ApplyAppModelStartupTaskState(identity.Item1, identity.Item2, enable);
     } catch (Exception ex) {
         return new Dictionary<string, object> {
             ["success"] = false,
@@ -112,7 +112,7 @@ internal static Dictionary<string, object> ModernStartupTaskToggle(string itemNa
 
     var after = new Dictionary<string, object>();
     for (var i = 0; i < 5; i++) {
-        after = ReadModernStartupTaskState(identity.Item1, identity.Item2);
+        after = ReadAppModelStartupTaskSnapshot(identity.Item1, identity.Item2);
         if (string.Equals(Convert.ToString(after.GetValueOrDefault("status")), expected, StringComparison.OrdinalIgnoreCase)) { break; }
         Thread.Sleep(100);
     }
@@ -136,7 +136,7 @@ internal static Dictionary<string, object> ModernStartupTaskToggle(string itemNa
         };
     }
 
-    return RequestResult(new Dictionary<string, object> {
+    return Succeed(new Dictionary<string, object> {
         ["item"] = itemName,
         ["source"] = "modern_startup_task",
         ["old_state"] = before.GetValueOrDefault("status") ?? "unknown",

@@ -14,20 +14,20 @@ internal partial class Program
         var rows = new List<Dictionary<string, object>>();
         foreach (var location in RunLocations())
         {
-            using var run = OpenKey(location.Hive, RegistryView.Registry64, location.RunSubKey);
+            using var run = OpenOmniReg(location.Hive, RegistryView.Registry64, location.RunSubKey, writable: false);
             if (run is null) continue;
-            var approved = ApprovedValues(location.Hive, RegistryView.Registry64, location.ApprovedSubKey);
+            var approved = RegistryValuesForSubKey(location.Hive, RegistryView.Registry64, location.ApprovedSubKey);
             foreach (var name in run.GetValueNames())
             {
                 var command = Convert.ToString(run.GetValue(name)) ?? "";
                 StartupStatePayload startup;
                 if (approved.TryGetValue(name, out var payload))
                 {
-                    startup = DecodeStartupApprovedWithProvenance(payload);
+                    startup = DecodeStartupApprovedState(payload);
                 }
                 else
                 {
-                    startup = MissingStartupState();
+                    startup = StartupApprovedMissingState();
                 }
                 var combinedIdentity = $"{name} {command}".ToLowerInvariant();
                 if (startup.Source == "startupapproved_missing" && modernPackageMarkers.Any(marker => combinedIdentity.Contains(marker)))
@@ -35,7 +35,7 @@ internal partial class Program
                 rows.Add(new Dictionary<string, object>
                 {
                     ["name"] = name,
-                    ["command"] = Clip(command, 200),
+                    ["command"] = Truncate(command, 200),
                     ["source"] = location.Source,
                     ["location"] = location.Location,
                     ["enabled"] = startup.Enabled,
@@ -52,6 +52,25 @@ internal partial class Program
         return rows;
     }
 
+    internal static string Truncate(string value, int maxLength)
+    {
+        return value.Length <= maxLength ? value : value[..maxLength];
+    }
+
+    internal static string RawHex(byte[]? bytes)
+    {
+        return bytes == null ? "" : Convert.ToHexStringLower(bytes);
+    }
+
+    // Rough startup impact from what the item runs: "High" / "Medium" / "Low".
+    internal static string InferMechanismImpact(string name, string command)
+    {
+        var text = $"{name} {command}".ToLowerInvariant();
+        if (new[] { "teams", "onedrive", "steam", "discord", "spotify", "dropbox", "adobe", "zoom", "skype", "epicgames" }.Any(text.Contains)) return "High";
+        if (new[] { "update", "helper", "agent", "tray", "launcher", "sync" }.Any(text.Contains)) return "Medium";
+        return "Low";
+    }
+
     internal static List<Dictionary<string, object>> CollectStartupFolders()
     {
         var rows = new List<Dictionary<string, object>>();
@@ -60,7 +79,7 @@ internal partial class Program
             new StartupFolderLocation(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), RegistryHive.LocalMachine)})
         {
             if (string.IsNullOrWhiteSpace(location.Path) || !Directory.Exists(location.Path)) continue;
-            var approved = ApprovedValues(location.Hive, RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder");
+            var approved = RegistryValuesForSubKey(location.Hive, RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder");
             foreach (var file in Directory.EnumerateFiles(location.Path))
             {
                 var fileName = Path.GetFileName(file);
@@ -73,11 +92,11 @@ internal partial class Program
                 byte[]? payload;
                 if (approved.TryGetValue(fileName, out payload))
                 {
-                    startup = DecodeStartupApprovedWithProvenance(payload);
+                    startup = DecodeStartupApprovedState(payload);
                 }
                 else
                 {
-                    startup = MissingStartupState();
+                    startup = StartupApprovedMissingState();
                 }
                 rows.Add(new Dictionary<string, object>
                 {
@@ -102,7 +121,7 @@ internal partial class Program
     internal static List<Dictionary<string, object>> CollectStartupTaskApprovals()
     {
         var rows = new List<Dictionary<string, object>>();
-        using var appModel = OpenKey(RegistryHive.CurrentUser, RegistryView.Registry64, @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData");
+        using var appModel = OpenOmniReg(RegistryHive.CurrentUser, RegistryView.Registry64, @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData", writable: false);
         if (appModel is null) return rows;
         foreach (var packageFamily in appModel.GetSubKeyNames())
         {
@@ -117,11 +136,11 @@ internal partial class Program
             {
                 using var approval = package.OpenSubKey(taskId);
                 if (approval is null) continue;
-                var state = ReadIntValue(approval, "State");
+                var state = RegistryDwordNullable(approval, "State");
                 if (!state.HasValue) continue;
-                var onceOverride = ReadIntValue(approval, "UserEnabledStartupOnce");
-                var status = ResolveStartupStatus(state, onceOverride);
-                var name = StartupTaskDisplayName(packageFamily, taskId, packageAppName);
+                var onceOverride = RegistryDwordNullable(approval, "UserEnabledStartupOnce");
+                var status = StartupAppModelStateWord(state, onceOverride);
+                var name = GuessPackagedStartupTaskDisplayName(packageFamily, taskId, packageAppName);
                 rows.Add(new Dictionary<string, object>
                 {
                     ["name"] = name,
@@ -130,14 +149,14 @@ internal partial class Program
                     ["package_family"] = packageFamily,
                     ["command"] = $"{packageFamily}!{taskId}",
                     ["source"] = "modern_startup_task",
-                    ["enabled"] = StartupEnabledFromStatus(status),
+                    ["enabled"] = StartupBoolFromStatus(status),
                     ["status"] = status,
                     ["status_source"] = "modern_startup_task",
                     ["state_known"] = status != "unknown",
                     ["state"] = state,
                     ["user_enabled_startup_once"] = onceOverride,
                     ["last_disabled_time"] = Convert.ToString(approval.GetValue("LastDisabledTime")) ?? "",
-                    ["show_notification"] = ReadIntValue(approval, "ShowNotification"),
+                    ["show_notification"] = RegistryDwordNullable(approval, "ShowNotification"),
                     ["impact"] = InferMechanismImpact(name, packageFamily + " " + taskId),
                 });
             }
@@ -162,7 +181,7 @@ internal partial class Program
     internal static List<Dictionary<string, object>> CollectScheduledStartupTasks(List<string> warnings)
     {
         var rows = new List<Dictionary<string, object>>();
-        var service = CreateTaskSchedulerService();
+        var service = NewTaskSchedulerComObject();
         if (service is null)
         {
             warnings.Add("Task Scheduler COM service unavailable; scheduled startup tasks could not be scanned.");
@@ -173,7 +192,7 @@ internal partial class Program
             dynamic taskService = service;
             taskService.Connect();
             dynamic folder = taskService.GetFolder("\\");
-            WalkStartupTaskFolder(folder, rows);
+            CollectTaskFolder(folder, rows);
         }
         catch (Exception ex)
         {
@@ -181,7 +200,7 @@ internal partial class Program
         }
         finally
         {
-            ReleaseCom(service);
+            ReleaseComObject(service);
         }
         return rows;
     }
@@ -189,7 +208,7 @@ internal partial class Program
     internal static List<Dictionary<string, object>> CollectScheduledTasks(bool startupOnly, List<string> warnings)
     {
         var rows = new List<Dictionary<string, object>>();
-        var service = CreateTaskSchedulerService();
+        var service = NewTaskSchedulerComObject();
         if (service is null)
         {
             warnings.Add("Task Scheduler COM service is unavailable.");
@@ -208,7 +227,7 @@ internal partial class Program
         }
         finally
         {
-            ReleaseCom(service);
+            ReleaseComObject(service);
         }
         return rows;
     }
@@ -221,8 +240,8 @@ internal partial class Program
             {
                 try
                 {
-                    bool startup = IsStartupScheduledTask(task);
-                    if (!startupOnly || startup) tasks.Add(BuildScheduledTaskRow(task, startup));
+                    bool startup = TaskLooksPersistent(task);
+                    if (!startupOnly || startup) tasks.Add(BuildTaskDict(task, startup));
                 }
                 catch (Exception ex)
                 {
@@ -230,13 +249,13 @@ internal partial class Program
                 }
                 finally
                 {
-                    ReleaseCom(task);
+                    ReleaseComObject(task);
                 }
             }
             foreach (dynamic child in folder.GetFolders(0))
             {
                 WalkTaskFolder(child, tasks, startupOnly, warnings);
-                ReleaseCom(child);
+                ReleaseComObject(child);
             }
         }
         catch (Exception ex)
@@ -245,7 +264,7 @@ internal partial class Program
         }
         finally
         {
-            ReleaseCom(folder);
+            ReleaseComObject(folder);
         }
     }
 }

@@ -1,18 +1,19 @@
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Text.Json;
 using Microsoft.Win32;
 
 internal partial class Program {
   internal static Dictionary<string, Dictionary<string, object?>> BuildAppsById() {
     var apps = new Dictionary<string, Dictionary<string, object?>>(StringComparer.OrdinalIgnoreCase);
-    foreach (var hive in GetRegistryUninstallLocations()) {
-      using var root = OpenRegistryKey(hive.Hive, hive.View, hive.SubKey, false, false);
+    foreach (var hive in GetUninstallLocations()) {
+      using var root = OpenOmniReg(hive.Hive, hive.View, hive.SubKey, false, false);
       if (root is null) continue;
       foreach (var subKeyName in root.GetSubKeyNames()) {
         using var key = root.OpenSubKey(subKeyName);
         if (key is null) continue;
-        var rawDisplayName = GetRegistryString(key, "DisplayName", "").Trim();
-        var installLocation = GetRegistryString(key, "InstallLocation", "");
+        var rawDisplayName = RegistryString(key, "DisplayName", "").Trim();
+        var installLocation = RegistryString(key, "InstallLocation", "");
         var missingDisplayName = string.IsNullOrWhiteSpace(rawDisplayName);
         var fallbackName = !string.IsNullOrWhiteSpace(subKeyName) ? subKeyName : !string.IsNullOrWhiteSpace(installLocation) ? Path.GetFileName(installLocation.TrimEnd('\\', '/')) : "Unnamed uninstall entry";
         var name = missingDisplayName ? fallbackName : rawDisplayName;
@@ -26,17 +27,17 @@ internal partial class Program {
           ["user_profile"] = hive.UserProfile,
           ["current_user_context"] = hive.CurrentUserContext,
           ["name"] = name,
-          ["publisher"] = GetRegistryString(key, "Publisher", "Unknown"),
-          ["version"] = GetRegistryString(key, "DisplayVersion", ""),
-          ["install_date"] = GetRegistryString(key, "InstallDate", ""),
+          ["publisher"] = RegistryString(key, "Publisher", "Unknown"),
+          ["version"] = RegistryString(key, "DisplayVersion", ""),
+          ["install_date"] = RegistryString(key, "InstallDate", ""),
           ["install_location"] = installLocation,
-          ["uninstall_string"] = GetRegistryString(key, "UninstallString", ""),
-          ["quiet_uninstall_string"] = GetRegistryString(key, "QuietUninstallString", ""),
-          ["modify_path"] = GetRegistryString(key, "ModifyPath", ""),
-          ["windows_installer"] = GetRegistryInt(key, "WindowsInstaller") != 0,
-          ["system_component"] = GetRegistryInt(key, "SystemComponent") != 0,
-          ["no_remove"] = GetRegistryInt(key, "NoRemove") != 0,
-          ["estimated_size_kb"] = GetRegistryLong(key, "EstimatedSize"),
+          ["uninstall_string"] = RegistryString(key, "UninstallString", ""),
+          ["quiet_uninstall_string"] = RegistryString(key, "QuietUninstallString", ""),
+          ["modify_path"] = RegistryString(key, "ModifyPath", ""),
+          ["windows_installer"] = RegistryDword(key, "WindowsInstaller") != 0,
+          ["system_component"] = RegistryDword(key, "SystemComponent") != 0,
+          ["no_remove"] = RegistryDword(key, "NoRemove") != 0,
+          ["estimated_size_kb"] = RegistryDword(key, "EstimatedSize"),
           ["display_name_missing"] = missingDisplayName,
           ["orphaned_entry"] = missingDisplayName,
         };
@@ -61,6 +62,61 @@ internal partial class Program {
       apps.TryAdd(Convert.ToString(entry["app_id"]) ?? "", entry);
     }
     return apps;
+  }
+
+  internal static IEnumerable<Dictionary<string, object?>> GetInstalledAppxPackages() {
+    foreach (var row in RunPowerShellJsonModel("Get-AppxPackage | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable | ConvertTo-Json -Compress -Depth 3")) {
+      yield return AppxPackageEntry(row, "appx", JsonString(row, "Name"), JsonString(row, "PackageFullName"));
+    }
+  }
+
+  internal static IEnumerable<Dictionary<string, object?>> GetInstalledAppxPackagesAllUsers(HashSet<string> currentUserPackageFullNames) {
+    foreach (var row in RunPowerShellJsonModel("Get-AppxPackage -AllUsers | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable, PackageUserInformation | ConvertTo-Json -Compress -Depth 4")) {
+      var packageFullName = JsonString(row, "PackageFullName");
+      if (currentUserPackageFullNames.Contains(packageFullName.Trim().ToLowerInvariant())) continue;
+      yield return AppxPackageEntry(row, "appx_all_users", JsonString(row, "Name"), packageFullName);
+    }
+  }
+
+  internal static IEnumerable<Dictionary<string, object?>> GetProvisionedAppxPackages(HashSet<string> currentUserPackageFullNames) {
+    foreach (var row in RunPowerShellJsonModel("Get-AppxProvisionedPackage -Online | Select-Object DisplayName, PackageName, PublisherId, Version, InstallLocation | ConvertTo-Json -Compress -Depth 3")) {
+      var packageName = JsonString(row, "PackageName");
+      if (currentUserPackageFullNames.Contains(packageName.Trim().ToLowerInvariant())) continue;
+      yield return AppxPackageEntry(row, "appx_provisioned", JsonString(row, "DisplayName"), packageName);
+    }
+  }
+
+  // One uninstall entry for a packaged app row of Get-AppxPackage or Get-AppxProvisionedPackage.
+  internal static Dictionary<string, object?> AppxPackageEntry(JsonElement row, string backend, string name, string packageFullName) {
+    var users = GetAppxPackageUsers(row);
+    var publisher = JsonString(row, "Publisher");
+    var entry = new Dictionary<string, object?> {
+      ["backend"] = backend,
+      ["name"] = string.IsNullOrWhiteSpace(name) ? packageFullName : name,
+      ["publisher"] = string.IsNullOrWhiteSpace(publisher) ? JsonString(row, "PublisherId") : publisher,
+      ["version"] = JsonString(row, "Version"),
+      ["install_location"] = JsonString(row, "InstallLocation"),
+      ["package_full_name"] = packageFullName,
+      ["provisioned_package_name"] = backend == "appx_provisioned" ? packageFullName : "",
+      ["package_users"] = users,
+      ["package_user_count"] = users.Count,
+      ["current_user_context"] = backend == "appx",
+      ["is_framework"] = string.Equals(JsonString(row, "IsFramework"), "true", StringComparison.OrdinalIgnoreCase),
+      ["non_removable"] = string.Equals(JsonString(row, "NonRemovable"), "true", StringComparison.OrdinalIgnoreCase),
+    };
+    entry["app_id"] = BuildAppId(entry);
+    SetUninstallerFields(entry);
+    return entry;
+  }
+
+  // Text of a JSON property: strings as they are, numbers and booleans as written, null or missing as "".
+  internal static string JsonString(JsonElement row, string name) {
+    if (row.ValueKind != JsonValueKind.Object || !row.TryGetProperty(name, out var value)) return "";
+    return value.ValueKind switch {
+      JsonValueKind.String => value.GetString() ?? "",
+      JsonValueKind.Null or JsonValueKind.Undefined => "",
+      _ => value.GetRawText(),
+    };
   }
 
   internal static List<Dictionary<string, object?>> GetAppxPackageUsers(JsonElement row) {
@@ -106,7 +162,7 @@ internal partial class Program {
     var installLocation = Convert.ToString(entry["install_location"]) ?? "";
     var haystack = $"{name} {publisher} {installLocation}".ToLowerInvariant();
     var blockedReasonRegistry = "";
-    var msiProductCode = GetMsiProductCode(entry);
+    var msiProductCode = RegistryUninstallGuid(entry);
     if (Equals(entry.GetValueOrDefault("current_user_context"), false)) {
       blockedReasonRegistry = "This uninstall entry belongs to another Windows user profile. Switch to that Windows account or use a dedicated administrator uninstall workflow.";
     } else if (Equals(entry.GetValueOrDefault("display_name_missing"), true)) {
@@ -130,12 +186,17 @@ internal partial class Program {
     entry["risk_level"] = !string.IsNullOrWhiteSpace(blockedReasonRegistry) ? "blocked" : string.IsNullOrWhiteSpace(publisher) || publisher == "Unknown" ? "high" : string.IsNullOrWhiteSpace(installLocation) ? "medium" : "low";
   }
 
+  // A term matches where it starts a word of the haystack ("eset" blocks "ESET Security", not "Reset Tool").
+  internal static bool BlockedTerms(string haystack, string[] terms) {
+    return terms.Any(term => Regex.IsMatch(haystack, "(?<![a-z0-9])" + Regex.Escape(term)));
+  }
+
   internal static Dictionary<string, object?> SerializeForList(Dictionary<string, object?> entry) {
-    var silentAvailable = !string.IsNullOrWhiteSpace(Convert.ToString(entry.GetValueOrDefault("quiet_uninstall_string"))) || !string.IsNullOrWhiteSpace(GetMsiProductCode(entry));
+    var silentAvailable = !string.IsNullOrWhiteSpace(Convert.ToString(entry.GetValueOrDefault("quiet_uninstall_string"))) || !string.IsNullOrWhiteSpace(RegistryUninstallGuid(entry));
     var modes = silentAvailable ? new List<string> { "interactive", "silent" } : new List<string> { "interactive" };
     return new Dictionary<string, object?> {
       ["app_id"] = entry.GetValueOrDefault("app_id") ?? "",
-      ["registry_identity"] = RegistryIdentity(entry),
+      ["registry_identity"] = StartupItemIdentityKey(entry),
       ["registry_path"] = entry.GetValueOrDefault("registry_path") ?? "",
       ["registry_hive"] = entry.GetValueOrDefault("registry_hive") ?? "",
       ["registry_view"] = entry.GetValueOrDefault("registry_view") ?? "",
@@ -179,7 +240,7 @@ internal partial class Program {
   internal static List<Dictionary<string, object?>> GetChildProcesses(int parentPid) {
     if (parentPid <= 0) return [];
     var script = $"Get-CimInstance Win32_Process -Filter \"ParentProcessId = {parentPid}\" -ErrorAction SilentlyContinue |\n    Select-Object ProcessId, Name, ExecutablePath, CommandLine |\n    ConvertTo-Json -Compress -Depth 3";
-    var rows = RunPowerShellJsonRows(script);
+    var rows = RunPowerShellJsonModel(script);
     var processes = new List<Dictionary<string, object?>>();
     foreach (var row in rows) {
       _ = int.TryParse(JsonString(row, "ProcessId"), out var childPid);
@@ -197,7 +258,7 @@ internal partial class Program {
     Dictionary<string, Dictionary<string, object?>> apps,
     string appId,
     JsonElement payload) {
-    return FindCurrentAppByIdentity(apps, appId, ExtractSnapshot(payload, appId));
+    return FindCurrentAppByIdentity(apps, appId, BuildStartupTaskSnapshotForVerification(payload, appId));
   }
 
   internal static Dictionary<string, object?>? FindCurrentAppByIdentity(
@@ -222,7 +283,7 @@ internal partial class Program {
           string.Equals(Convert.ToString(candidate.GetValueOrDefault("package_full_name"))?.Trim().ToLowerInvariant(), packageFullName, StringComparison.Ordinal)) {
         return candidate;
       }
-      if (!string.IsNullOrWhiteSpace(registryIdentity) && RegistryIdentity(candidate) == registryIdentity) return candidate;
+      if (!string.IsNullOrWhiteSpace(registryIdentity) && StartupItemIdentityKey(candidate) == registryIdentity) return candidate;
       if (!string.IsNullOrWhiteSpace(registryPath) && string.Equals(Convert.ToString(candidate.GetValueOrDefault("registry_path"))?.ToLowerInvariant(), registryPath, StringComparison.Ordinal)) return candidate;
       if (!string.IsNullOrWhiteSpace(registryHive) && !string.IsNullOrWhiteSpace(registryKeyName) &&
           string.Equals(Convert.ToString(candidate.GetValueOrDefault("registry_hive"))?.ToLowerInvariant(), registryHive, StringComparison.Ordinal) &&
@@ -268,7 +329,7 @@ internal partial class Program {
         ? (false, "Windows packaged app identity is missing.")
         : (true, "");
     }
-    var msiProductCode = GetMsiProductCode(entry);
+    var msiProductCode = RegistryUninstallGuid(entry);
     if (Equals(entry.GetValueOrDefault("uninstaller_kind"), "msi") && !string.IsNullOrWhiteSpace(msiProductCode)) {
       return (true, "");
     }
