@@ -419,7 +419,7 @@ internal partial class Program
 
     internal static string RegistryString(RegistryKey key, string name, string fallback = "")
     {
-        return Convert.ToString(key.GetValue(name))?.Trim() ?? fallback;
+        return key.GetValue(name) is { } value ? Convert.ToString(value)?.Trim() ?? fallback : fallback;
     }
 
     internal static int RegistryDword(RegistryKey key, string name)
