@@ -49,6 +49,8 @@ public sealed class UninstallTests : RegistryTestBase
         Assert.Equal(true, everything[2]["orphaned_entry"]);
         Assert.Equal(["high", "Unknown"], [everything[4]["risk_level"], everything[4]["publisher"]]);
         Assert.Equal("msi", everything[1]["uninstaller_kind"]);
+        Assert.Equal(["Orbit Notes", "Orbit Sync", "Orphan", "Teams Machine-Wide Installer"], Apps("""{"include_blocked": true}""").Select(app => app["name"]));
+        Assert.Equal(["Orbit Notes", "Orbit Sync", "Tiny Tool"], Apps("""{"include_high_risk": true}""").Select(app => app["name"]));
         Assert.Equal(["Tiny Tool"], Apps("""{"search": "tiny", "include_high_risk": true}""").Select(app => app["name"]));
         Assert.Empty(Apps("""{"search": "tiny"}"""));
     }
