@@ -664,8 +664,8 @@ internal partial class Program
                 RedirectStandardError = true,
             };
             process.Start();
-            var stdout = process.StandardOutput.ReadToEnd();
-            _ = process.StandardError.ReadToEnd();
+            var stdoutTask = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(15000))
             {
                 try
@@ -678,6 +678,8 @@ internal partial class Program
 
                 return results;
             }
+
+            var stdout = stdoutTask.Result;
 
             if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(stdout))
             {

@@ -11,6 +11,7 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
         {
             if (!TaskLooksPersistent(task))
             {
+                ReleaseComObject(task);
                 continue;
             }
             string path = Convert.ToString(task.Path) ?? "";
@@ -34,6 +35,7 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
                 ["trigger_types"] = "boot/logon",
                 ["impact"] = InferMechanismImpact(name, command),
             });
+            ReleaseComObject(task);
         }
         foreach (var subfolder in ((dynamic)folder).GetFolders(0))
         {

@@ -56,6 +56,27 @@ public sealed class UninstallTests : RegistryTestBase
     }
 
     [Fact]
+    public void Packaged_app_rows_are_read_while_powershell_writes_much_error_output()
+    {
+        var powershell = Path.Combine(Root, "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(powershell)!);
+        File.WriteAllText(powershell, "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho '[{\"Name\":\"Orbit.Paint\"}]'\n");
+        File.SetUnixFileMode(powershell, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("SystemRoot", Root);
+        try
+        {
+            var rows = Task.Run(() => Program.RunPowerShellJsonModel("Get-AppxPackage"));
+
+            Assert.True(rows.Wait(TimeSpan.FromSeconds(10)), "RunPowerShellJsonModel did not return.");
+            Assert.Equal("Orbit.Paint", Program.JsonString(rows.Result.Single(), "Name"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SystemRoot", null);
+        }
+    }
+
+    [Fact]
     public void UninstallVerify_answers_still_installed_or_removed_with_its_leftovers()
     {
         SeedApps();

@@ -209,7 +209,9 @@ internal class Program
         var deadline = DateTimeOffset.Now.Add(wait);
         while (DateTimeOffset.Now < deadline)
         {
-            if (GetImageProcesses(imageName, appDir, killUnknownPath).ToList().Count == 0)
+            var running = GetImageProcesses(imageName, appDir, killUnknownPath).ToList();
+            running.ForEach(process => process.Dispose());
+            if (running.Count == 0)
             {
                 return;
             }
@@ -226,6 +228,7 @@ internal class Program
         foreach (var process in remaining)
         {
             ForceKill(process);
+            process.Dispose();
         }
         Thread.Sleep(TimeSpan.FromSeconds(2));
     }
@@ -302,6 +305,7 @@ internal class Program
         foreach (var process in remaining)
         {
             ForceKill(process);
+            process.Dispose();
         }
         Thread.Sleep(TimeSpan.FromSeconds(2));
     }

@@ -31,7 +31,8 @@ internal static Dictionary<string, object> StartupApprovedToggle(string itemName
 internal static Dictionary<string, object> StartupFolderToggle(string itemName, bool enable) {
     foreach (var location in new[] { new StartupFolderLocation(Environment.GetFolderPath(Environment.SpecialFolder.Startup), RegistryHive.CurrentUser), new StartupFolderLocation(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), RegistryHive.LocalMachine) }) {
         if (string.IsNullOrWhiteSpace(location.Path) || !Directory.Exists(location.Path)) { continue; }
-        var file = Directory.EnumerateFiles(location.Path).FirstOrDefault(path => string.Equals(Path.GetFileName(path), itemName, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(path), itemName, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(path).Contains(itemName, StringComparison.OrdinalIgnoreCase));
+        var files = Directory.GetFiles(location.Path);
+        var file = files.FirstOrDefault(path => string.Equals(Path.GetFileName(path), itemName, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(path), itemName, StringComparison.OrdinalIgnoreCase)) ?? files.FirstOrDefault(path => Path.GetFileName(path).Contains(itemName, StringComparison.OrdinalIgnoreCase));
         if (file == null) { continue; }
         var valueName = Path.GetFileName(file);
         using (var approved = OpenOmniReg(location.Hive, RegistryView.Registry64, @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\StartupFolder", true, true)) {
