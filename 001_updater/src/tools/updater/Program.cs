@@ -209,9 +209,7 @@ internal class Program
         var deadline = DateTimeOffset.Now.Add(wait);
         while (DateTimeOffset.Now < deadline)
         {
-            var running = GetImageProcesses(imageName, appDir, killUnknownPath).ToList();
-            running.ForEach(process => process.Dispose());
-            if (running.Count == 0)
+            if (!StopImageProcesses(imageName, appDir, killUnknownPath))
             {
                 return;
             }
