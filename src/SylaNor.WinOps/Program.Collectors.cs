@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 internal partial class Program
 {
-    internal static List<Dictionary<string, object>> CollectHklmRuns(IReadOnlyCollection<string> modernPackageMarkers)
+    internal static List<Dictionary<string, object>> CollectRunKeys(IReadOnlyCollection<string> modernPackageMarkers)
     {
         var rows = new List<Dictionary<string, object>>();
         foreach (var location in RunLocations())
@@ -118,7 +118,7 @@ internal partial class Program
         return rows;
     }
 
-    internal static List<Dictionary<string, object>> CollectStartupTaskApprovals()
+    internal static List<Dictionary<string, object>> CollectModernStartupTasks()
     {
         var rows = new List<Dictionary<string, object>>();
         using var appModel = OpenOmniReg(RegistryHive.CurrentUser, RegistryView.Registry64, @"Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\SystemAppData", writable: false);
@@ -240,7 +240,7 @@ internal partial class Program
             {
                 try
                 {
-                    bool startup = TaskLooksPersistent(task);
+                    bool startup = HasStartupTrigger(task);
                     if (!startupOnly || startup) tasks.Add(BuildTaskDict(task, startup));
                 }
                 catch (Exception ex)

@@ -9,7 +9,7 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
     {
         foreach (var task in ((dynamic)folder).GetTasks(1))
         {
-            if (!TaskLooksPersistent(task))
+            if (!HasStartupTrigger(task))
             {
                 ReleaseComObject(task);
                 continue;
@@ -49,7 +49,7 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
     }
 }
 
-static bool TaskLooksPersistent(object task)
+static bool HasStartupTrigger(object task)
 {
     try
     {

@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 internal partial class Program
 {
-    internal static (string PackageFamily, string TaskId, string Status) ResolveStartupTaskIdentity(string itemName)
+    internal static (string PackageFamily, string TaskId, string Error) ResolveStartupTaskIdentity(string itemName)
     {
         string trimmed = (itemName ?? "").Trim();
         int separator = trimmed.IndexOf('!');
@@ -117,7 +117,7 @@ internal partial class Program
         key.SetValue("State", 1, RegistryValueKind.DWord);
     }
 
-    internal static Dictionary<string, object?> VerifyAppModelStartupTaskState(RegistryKey approved, string valueName, bool enable)
+    internal static Dictionary<string, object?> VerifyStartupApprovedState(RegistryKey approved, string valueName, bool enable)
     {
         byte[]? postBytes = approved.GetValue(valueName) as byte[];
         StartupStatePayload post = DecodeStartupApprovedState(postBytes);
