@@ -15,7 +15,7 @@ using Microsoft.Win32;
 
 internal partial class Program
 {
-    internal static string StartupItemIdentityKey(Dictionary<string, object?> entry)
+    internal static string RegistryIdentity(Dictionary<string, object?> entry)
     {
         return string.Join(
             "|",

@@ -288,10 +288,10 @@ internal partial class Program
             }
         }
 
-        string silentUninstallString = RegistryUninstallGuid(entry);
+        string msiProductCode = RegistryUninstallGuid(entry);
         bool silent = false;
         List<string> parts;
-        if (!string.IsNullOrWhiteSpace(silentUninstallString)
+        if (!string.IsNullOrWhiteSpace(msiProductCode)
             && Equals(entry["uninstaller_kind"], "msi"))
         {
             silent = preferSilent;
@@ -299,7 +299,7 @@ internal partial class Program
             [
                 "msiexec.exe",
                 "/x",
-                silentUninstallString
+                msiProductCode
             ];
             if (silent)
             {
@@ -327,7 +327,7 @@ internal partial class Program
             : "";
         bool uacRequired = (Convert.ToString(entry["registry_hive"]) ?? "")
             .StartsWith("HKLM", StringComparison.OrdinalIgnoreCase);
-        string launchMode = !string.IsNullOrWhiteSpace(silentUninstallString) && Equals(entry["uninstaller_kind"], "msi")
+        string launchMode = !string.IsNullOrWhiteSpace(msiProductCode) && Equals(entry["uninstaller_kind"], "msi")
             ? (uacRequired
                 ? (silent ? "native_elevated_msiexec_silent" : "native_elevated_msiexec_interactive")
                 : (silent ? "native_msiexec_silent" : "native_msiexec_interactive"))
@@ -414,7 +414,7 @@ internal partial class Program
             return Fail("app_id is required.");
         }
 
-        Dictionary<string, object?> snapshot = BuildStartupTaskSnapshotForVerification(payload, appId);
+        Dictionary<string, object?> snapshot = BuildAppSnapshotForVerification(payload, appId);
         Dictionary<string, Dictionary<string, object?>> entries = BuildAppsById();
         Dictionary<string, object?>? entry = FindCurrentAppByIdentity(entries, appId, payload);
         if (entry is not null)
@@ -543,7 +543,7 @@ internal partial class Program
         };
     }
 
-    internal static Dictionary<string, object?> BuildStartupTaskSnapshotForVerification(
+    internal static Dictionary<string, object?> BuildAppSnapshotForVerification(
         JsonElement payload,
         string appId)
     {

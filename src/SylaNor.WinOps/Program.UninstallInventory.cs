@@ -196,7 +196,7 @@ internal partial class Program {
     var modes = silentAvailable ? new List<string> { "interactive", "silent" } : new List<string> { "interactive" };
     return new Dictionary<string, object?> {
       ["app_id"] = entry.GetValueOrDefault("app_id") ?? "",
-      ["registry_identity"] = StartupItemIdentityKey(entry),
+      ["registry_identity"] = RegistryIdentity(entry),
       ["registry_path"] = entry.GetValueOrDefault("registry_path") ?? "",
       ["registry_hive"] = entry.GetValueOrDefault("registry_hive") ?? "",
       ["registry_view"] = entry.GetValueOrDefault("registry_view") ?? "",
@@ -258,7 +258,7 @@ internal partial class Program {
     Dictionary<string, Dictionary<string, object?>> apps,
     string appId,
     JsonElement payload) {
-    return FindCurrentAppByIdentity(apps, appId, BuildStartupTaskSnapshotForVerification(payload, appId));
+    return FindCurrentAppByIdentity(apps, appId, BuildAppSnapshotForVerification(payload, appId));
   }
 
   internal static Dictionary<string, object?>? FindCurrentAppByIdentity(
@@ -283,7 +283,7 @@ internal partial class Program {
           string.Equals(Convert.ToString(candidate.GetValueOrDefault("package_full_name"))?.Trim().ToLowerInvariant(), packageFullName, StringComparison.Ordinal)) {
         return candidate;
       }
-      if (!string.IsNullOrWhiteSpace(registryIdentity) && StartupItemIdentityKey(candidate) == registryIdentity) return candidate;
+      if (!string.IsNullOrWhiteSpace(registryIdentity) && RegistryIdentity(candidate) == registryIdentity) return candidate;
       if (!string.IsNullOrWhiteSpace(registryPath) && string.Equals(Convert.ToString(candidate.GetValueOrDefault("registry_path"))?.ToLowerInvariant(), registryPath, StringComparison.Ordinal)) return candidate;
       if (!string.IsNullOrWhiteSpace(registryHive) && !string.IsNullOrWhiteSpace(registryKeyName) &&
           string.Equals(Convert.ToString(candidate.GetValueOrDefault("registry_hive"))?.ToLowerInvariant(), registryHive, StringComparison.Ordinal) &&
