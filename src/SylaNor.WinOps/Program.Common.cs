@@ -640,7 +640,7 @@ internal partial class Program
         return "'" + value.Replace("'", "''", StringComparison.Ordinal) + "'";
     }
 
-    internal static List<JsonElement> RunPowerShellJsonModel(string script)
+    internal static List<JsonElement> RunPowerShellJsonRows(string script)
     {
         var results = new List<JsonElement>();
         try
@@ -649,7 +649,7 @@ internal partial class Program
             process.StartInfo = new ProcessStartInfo
             {
                 FileName = ResolvePowerShellExe(),
-                Arguments = PowerShellProcessArgumentString(
+                Arguments = JoinProcessArguments(
                     [
                         "-NoProfile",
                         "-ExecutionPolicy",
@@ -734,12 +734,12 @@ internal partial class Program
         }
     }
 
-    internal static string PowerShellProcessArgumentString(IEnumerable<string> args)
+    internal static string JoinProcessArguments(IEnumerable<string> args)
     {
-        return string.Join(" ", args.Select(UnicodeProcessArg));
+        return string.Join(" ", args.Select(QuoteProcessArgument));
     }
 
-    internal static string UnicodeProcessArg(string arg)
+    internal static string QuoteProcessArgument(string arg)
     {
         if (arg.Length == 0)
         {

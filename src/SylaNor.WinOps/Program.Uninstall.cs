@@ -229,7 +229,7 @@ internal partial class Program
                 using Process? process = Process.Start(new ProcessStartInfo
                 {
                     FileName = powerShellLaunch,
-                    Arguments = PowerShellProcessArgumentString(powerShellCommand.Skip(1)),
+                    Arguments = JoinProcessArguments(powerShellCommand.Skip(1)),
                     UseShellExecute = false,
                     CreateNoWindow = true,
                     RedirectStandardOutput = false,
@@ -340,7 +340,7 @@ internal partial class Program
             ProcessStartInfo startInfo = new()
             {
                 FileName = executable,
-                Arguments = PowerShellProcessArgumentString(parts.Skip(1))
+                Arguments = JoinProcessArguments(parts.Skip(1))
             };
             startInfo.WorkingDirectory = Directory.Exists(workingDirectory)
                 ? workingDirectory

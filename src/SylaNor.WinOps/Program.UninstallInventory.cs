@@ -65,13 +65,13 @@ internal partial class Program {
   }
 
   internal static IEnumerable<Dictionary<string, object?>> GetInstalledAppxPackages() {
-    foreach (var row in RunPowerShellJsonModel("Get-AppxPackage | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable | ConvertTo-Json -Compress -Depth 3")) {
+    foreach (var row in RunPowerShellJsonRows("Get-AppxPackage | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable | ConvertTo-Json -Compress -Depth 3")) {
       yield return AppxPackageEntry(row, "appx", JsonString(row, "Name"), JsonString(row, "PackageFullName"));
     }
   }
 
   internal static IEnumerable<Dictionary<string, object?>> GetInstalledAppxPackagesAllUsers(HashSet<string> currentUserPackageFullNames) {
-    foreach (var row in RunPowerShellJsonModel("Get-AppxPackage -AllUsers | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable, PackageUserInformation | ConvertTo-Json -Compress -Depth 4")) {
+    foreach (var row in RunPowerShellJsonRows("Get-AppxPackage -AllUsers | Select-Object Name, PackageFullName, Publisher, Version, InstallLocation, IsFramework, NonRemovable, PackageUserInformation | ConvertTo-Json -Compress -Depth 4")) {
       var packageFullName = JsonString(row, "PackageFullName");
       if (currentUserPackageFullNames.Contains(packageFullName.Trim().ToLowerInvariant())) continue;
       yield return AppxPackageEntry(row, "appx_all_users", JsonString(row, "Name"), packageFullName);
@@ -79,7 +79,7 @@ internal partial class Program {
   }
 
   internal static IEnumerable<Dictionary<string, object?>> GetProvisionedAppxPackages(HashSet<string> currentUserPackageFullNames) {
-    foreach (var row in RunPowerShellJsonModel("Get-AppxProvisionedPackage -Online | Select-Object DisplayName, PackageName, PublisherId, Version, InstallLocation | ConvertTo-Json -Compress -Depth 3")) {
+    foreach (var row in RunPowerShellJsonRows("Get-AppxProvisionedPackage -Online | Select-Object DisplayName, PackageName, PublisherId, Version, InstallLocation | ConvertTo-Json -Compress -Depth 3")) {
       var packageName = JsonString(row, "PackageName");
       if (currentUserPackageFullNames.Contains(packageName.Trim().ToLowerInvariant())) continue;
       yield return AppxPackageEntry(row, "appx_provisioned", JsonString(row, "DisplayName"), packageName);
@@ -240,7 +240,7 @@ internal partial class Program {
   internal static List<Dictionary<string, object?>> GetChildProcesses(int parentPid) {
     if (parentPid <= 0) return [];
     var script = $"Get-CimInstance Win32_Process -Filter \"ParentProcessId = {parentPid}\" -ErrorAction SilentlyContinue |\n    Select-Object ProcessId, Name, ExecutablePath, CommandLine |\n    ConvertTo-Json -Compress -Depth 3";
-    var rows = RunPowerShellJsonModel(script);
+    var rows = RunPowerShellJsonRows(script);
     var processes = new List<Dictionary<string, object?>>();
     foreach (var row in rows) {
       _ = int.TryParse(JsonString(row, "ProcessId"), out var childPid);

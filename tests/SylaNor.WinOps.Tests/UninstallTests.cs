@@ -65,9 +65,9 @@ public sealed class UninstallTests : RegistryTestBase
         Environment.SetEnvironmentVariable("SystemRoot", Root);
         try
         {
-            var rows = Task.Run(() => Program.RunPowerShellJsonModel("Get-AppxPackage"));
+            var rows = Task.Run(() => Program.RunPowerShellJsonRows("Get-AppxPackage"));
 
-            Assert.True(rows.Wait(TimeSpan.FromSeconds(10)), "RunPowerShellJsonModel did not return.");
+            Assert.True(rows.Wait(TimeSpan.FromSeconds(10)), "RunPowerShellJsonRows did not return.");
             Assert.Equal("Orbit.Paint", Program.JsonString(rows.Result.Single(), "Name"));
         }
         finally
