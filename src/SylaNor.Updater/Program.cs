@@ -209,7 +209,7 @@ internal class Program
         var deadline = DateTimeOffset.Now.Add(wait);
         while (DateTimeOffset.Now < deadline)
         {
-            if (!StopImageProcesses(imageName, appDir, killUnknownPath))
+            if (!AnyImageProcesses(imageName, appDir, killUnknownPath))
             {
                 return;
             }
@@ -233,7 +233,7 @@ internal class Program
 
     private static void StopAppOwnedProcesses(string appDir)
     {
-        if (StopImageProcesses("adb.exe", appDir, killUnknownPath: false))
+        if (AnyImageProcesses("adb.exe", appDir, killUnknownPath: false))
         {
             StopAdbServerIfPresent(appDir);
         }
@@ -242,7 +242,7 @@ internal class Program
         StopImageProcesses("fastboot.exe", "Android fastboot", appDir, killUnknownPath: false);
     }
 
-    private static bool StopImageProcesses(string imageName, string appDir, bool killUnknownPath)
+    private static bool AnyImageProcesses(string imageName, string appDir, bool killUnknownPath)
     {
         var processes = GetImageProcesses(imageName, appDir, killUnknownPath).ToList();
         foreach (var process in processes)
