@@ -441,7 +441,7 @@ internal partial class Program
                 ? dword
                 : int.TryParse(Convert.ToString(raw), out var parsed)
                     ? parsed
-                    : (int?)null;
+                    : null;
     }
 
     internal static IEnumerable<RunLocation> RunLocations()
