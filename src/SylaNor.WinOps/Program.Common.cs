@@ -287,7 +287,7 @@ internal partial class Program
         };
     }
 
-    internal static string StartupSchedulerStateWord(int state)
+    internal static string ScheduledTaskStateWord(int state)
     {
         return state switch
         {

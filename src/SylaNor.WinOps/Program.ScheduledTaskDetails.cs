@@ -13,7 +13,7 @@ internal partial class Program
             displayName = taskUri.Trim('\\');
         }
         int state       = SafeComInt(() => task.State);
-        string status   = StartupSchedulerStateWord(state);
+        string status   = ScheduledTaskStateWord(state);
         string actions  = TaskActions(task);
         string triggers = TriggerTypes(task);
 

@@ -17,7 +17,7 @@ static void CollectTaskFolder(object folder, List<Dictionary<string, object>> ta
             string path = Convert.ToString(task.Path) ?? "";
             string name = Convert.ToString(task.Name) ?? path.Trim('\\');
             int state = SafeComInt(() => task.State);
-            string status = StartupSchedulerStateWord(state);
+            string status = ScheduledTaskStateWord(state);
             string command = TaskActions(task);
             tasks.Add(new Dictionary<string, object> {
                 ["name"] = path,
